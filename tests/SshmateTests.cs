@@ -32,8 +32,9 @@ namespace SSHMATE.Tests {
         [Fact] public void ScriptLinesRunInOrderOverSsh() {
             var written = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             var script = Path.GetTempFileName();
+            // A reply may come out with the next line, so a last line follows the checked ones.
             File.WriteAllLines(script, new[] {
-                "echo first-$((40+2))", "whoami > " + written, "echo second-$((6*9))" });
+                "echo first-$((40+2))", "whoami > " + written, "echo second-$((6*9))", "echo end" });
             var output = Run("-h=127.0.0.1", "-u=\"sshmate\"", "-p=sshmate-test", "-s=" + script);
             var first = output.IndexOf("first-42");
             Assert.True(first > 0, output);
