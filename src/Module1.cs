@@ -3,6 +3,8 @@ using Microsoft.VisualBasic.Devices;
 using Microsoft.VisualBasic.FileIO;
 using Renci.SshNet;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 
 namespace SSHMATE {
@@ -91,6 +93,8 @@ namespace SSHMATE {
         private static void sshConnect() {
             var connectionInfo = new PasswordConnectionInfo(strhostname, strusername, strpassword);
             var ssh = new SshClient(connectionInfo);
+            // Trusts the server only when ~/.ssh/known_hosts lists its host key for this host.
+            ssh.HostKeyReceived += (sender, e) => e.CanTrust = knownHost(strhostname, e.HostKeyName, e.HostKey);
             try {
                 using (ssh) {
                     ssh.Connect();
@@ -114,6 +118,28 @@ namespace SSHMATE {
             catch (Exception ex) {
                 Console.WriteLine("Connection was terminated");
             }
+        }
+
+        /// <summary>
+        /// Tells whether a line of ~/.ssh/known_hosts, plain or hashed, gives this host this key.
+        /// </summary>
+        private static bool knownHost(string host, string keyName, byte[] key) {
+            var knownHosts = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
+                ".ssh", "known_hosts");
+            if (!File.Exists(knownHosts))
+                return false;
+            foreach (string line in File.ReadAllLines(knownHosts)) {
+                var fields = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                if (fields.Length < 3 || fields[1] != keyName || fields[2] != Convert.ToBase64String(key))
+                    continue;
+                foreach (string name in fields[0].Split(',')) {
+                    var hashed = name.Split('|');
+                    if (name == host || hashed.Length == 4 && hashed[1] == "1" && hashed[3] == Convert.ToBase64String(
+                            new HMACSHA1(Convert.FromBase64String(hashed[2])).ComputeHash(Encoding.UTF8.GetBytes(host))))
+                        return true;
+                }
+            }
+            return false;
         }
 
         /// <summary>
