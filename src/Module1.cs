@@ -53,9 +53,9 @@ namespace SSHMATE {
             }
 
             freeware();
-            // Counts raw arguments rather than recognised switches, so any four or more arguments
-            // lead to a connection attempt even if a switch is missing.
-            if (SSHMATE.My.MyProject.Application.CommandLineArgs.Count > 3) {
+            // Connects only when four or more arguments give all four switches; else shows usage.
+            if (SSHMATE.My.MyProject.Application.CommandLineArgs.Count > 3 && strhostname != null &&
+                strusername != null && strpassword != null && strscriptFile != null) {
                 sshConnect();
             } else {
                 Console.WriteLine("\r");
@@ -112,11 +112,12 @@ namespace SSHMATE {
                         shellStream.Close();
                     }
                     ssh.Disconnect();
+                    fileReader.Close();
                 }
             }
 
             catch (Exception ex) {
-                Console.WriteLine("Connection was terminated");
+                Console.WriteLine("Connection was terminated: " + ex.Message);
             }
         }
 
@@ -161,6 +162,7 @@ namespace SSHMATE {
                     Thread.Sleep(500);
             }
             catch (Exception ex) {
+                throw;
             }
             return r.ReadToEnd();
         }
