@@ -129,9 +129,10 @@ namespace SSHMATE {
                 ".ssh", "known_hosts");
             if (!File.Exists(knownHosts))
                 return false;
+            var keyText = Convert.ToBase64String(key);
             foreach (string line in File.ReadAllLines(knownHosts)) {
                 var fields = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                if (fields.Length < 3 || fields[1] != keyName || fields[2] != Convert.ToBase64String(key))
+                if (fields.Length < 3 || fields[1] != keyName || fields[2] != keyText)
                     continue;
                 foreach (string name in fields[0].Split(',')) {
                     var hashed = name.Split('|');
