@@ -24,29 +24,25 @@ namespace SSHMATE {
                 // strips all leading and trailing double quotes. The same applies to the three
                 // switches below. When a switch is repeated, the last one wins.
                 if (comargs.Contains("-h=")) {
-                    var switchToken = comargs;
-                    strhostname = switchToken.Replace("-h=", "");
+                    strhostname = comargs.Replace("-h=", "");
                     strhostname = strhostname.TrimEnd('"');
                     strhostname = strhostname.TrimStart('"');
                 }
 
                 if (comargs.Contains("-u=")) {
-                    var switchToken = comargs;
-                    strusername = switchToken.Replace("-u=", "");
+                    strusername = comargs.Replace("-u=", "");
                     strusername = strusername.TrimEnd('"');
                     strusername = strusername.TrimStart('"');
                 }
 
                 if (comargs.Contains("-p=")) {
-                    var switchToken = comargs;
-                    strpassword = switchToken.Replace("-p=", "");
+                    strpassword = comargs.Replace("-p=", "");
                     strpassword = strpassword.TrimEnd('"');
                     strpassword = strpassword.TrimStart('"');
                 }
 
                 if (comargs.Contains("-s=")) {
-                    var switchToken = comargs;
-                    strscriptFile = switchToken.Replace("-s=", "");
+                    strscriptFile = comargs.Replace("-s=", "");
                     strscriptFile = strscriptFile.TrimEnd('"');
                     strscriptFile = strscriptFile.TrimStart('"');
                 }
