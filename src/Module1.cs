@@ -144,7 +144,7 @@ namespace SSHMATE {
         /// Sends one line to the shell and returns whatever it has replied. A new reader and writer
         /// wrap the same stream on every call.
         /// </summary>
-        private static object SendCommand(string cmd, ShellStream sh) {
+        private static string SendCommand(string cmd, ShellStream sh) {
             StreamReader r = null;
             try {
                 r = new StreamReader(sh);
